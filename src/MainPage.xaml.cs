@@ -597,6 +597,7 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
 
         _animacjeUruchomione = true;
 
+        UtworzEfektyOgnia();
         AnimujTloAsync();
 
         AnimujZarAsync(

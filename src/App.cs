@@ -1,0 +1,9 @@
+namespace DantesPatcher;
+
+public class App : Application
+{
+	protected override Window CreateWindow(IActivationState? activationState)
+	{
+		return new Window(new MainPage());
+	}
+}
