@@ -165,7 +165,7 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
                         return;
                     }
 
-                    File.Copy(pelnaSciezkaDocelowa, plikBackup);
+                    await KopiujPlikZPostepemAsync(pelnaSciezkaDocelowa, plikBackup);
                 }
 
                 // The patch is always applied to the .bak copy, never to the live file. Because

@@ -56,7 +56,15 @@ internal sealed class Gra : IDisposable
 		{
 			var oryginal = new byte[200_000 + i * 1000];
 			Random.Shared.NextBytes(oryginal);
-			var spolszczony = (byte[])oryginal.Clone();
+			var zrodloLatki = (byte[])oryginal.Clone();
+			if (!pasujacaLatka)
+			{
+				// A patch made for another version of the file.
+				"INNA WERSJA GRY"u8.CopyTo(zrodloLatki.AsSpan(100));
+			}
+
+			// The translated file swaps the halves, so a patch applied to it again does not fit.
+			var spolszczony = zrodloLatki[(zrodloLatki.Length / 2)..].Concat(zrodloLatki[..(zrodloLatki.Length / 2)]).ToArray();
 			"POLSKI"u8.CopyTo(spolszczony.AsSpan(1000));
 			File.WriteAllBytes(Path.Combine(Usrdir, Pliki[i]), oryginal);
 			Oryginaly.Add(oryginal);
@@ -64,8 +72,8 @@ internal sealed class Gra : IDisposable
 
 			string zrodlo = Path.Combine(_katalog, $"zrodlo{i}");
 			string cel = Path.Combine(_katalog, $"cel{i}");
-			File.WriteAllBytes(zrodlo, pasujacaLatka ? oryginal : spolszczony);
-			File.WriteAllBytes(cel, pasujacaLatka ? spolszczony : oryginal);
+			File.WriteAllBytes(zrodlo, zrodloLatki);
+			File.WriteAllBytes(cel, spolszczony);
 			Xdelta("-e", "-f", "-s", zrodlo, cel, Latka(i));
 		}
 	}
