@@ -172,9 +172,6 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
                 // the backup is made only when none exists, it keeps the first file seen, so a
                 // repeated install patches that same source again rather than an already patched
                 // file.
-                string plikReferencyjny =
-                    plikBackup;
-
                 string plikTymczasowy =
     pelnaSciezkaDocelowa + ".tmp";
 
@@ -188,7 +185,7 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
 
                 bool sukces = await UruchomXDeltaAsync(
                     xdeltaSciezka,
-                    plikReferencyjny,
+                    plikBackup,
                     plikPatchaSciezka,
                     plikTymczasowy);
 
