@@ -610,7 +610,6 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
         PulsujTloAsync();
 
         PulsujPrzyciskAsync();
-        base.OnAppearing();
         // Started last, after the fire-and-forget animation tasks have been kicked off.
         await UruchomMuzykeAsync();
     }
@@ -911,7 +910,6 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
         _muzyka = null;
         _muzykaUruchomiona = false;
 
-        base.OnDisappearing();
         base.OnDisappearing();
     }
 }
