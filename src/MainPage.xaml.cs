@@ -795,7 +795,7 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
         {
             // Next excludes its upper bound, so x spans 0.05 to 0.95 and y spans 0.65 to 0.95 of
             // the layout.
-            double start =
+            double startX =
                 _losuj.Next(5, 96) / 100.0;
 
             double startY =
@@ -804,7 +804,7 @@ $"Nie znaleziono łatki:\n{plikPatchaSciezka}",
             AbsoluteLayout.SetLayoutBounds(
                 iskra,
                 new Rect(
-                    start,
+                    startX,
                     startY,
                     6,
                     6));
